@@ -38,11 +38,10 @@ namespace XWBRPCBroker.Tests
             using (var server = _listener.AcceptTcpClient())
             {
                 var stream = server.GetStream();
+                var request = new byte[5];
                 var reply = new Thread(() =>
                 {
-                    var request = new byte[5];
                     stream.Read(request, 0, 5);
-                    Assert.Equal("ping\u0004", Encoding.ASCII.GetString(request));
                     var bytes = Encoding.ASCII.GetBytes("\0\0first part\u0004\0\0second\u0004");
                     stream.Write(bytes, 0, 8);
                     Thread.Sleep(100);
@@ -51,6 +50,7 @@ namespace XWBRPCBroker.Tests
                 reply.Start();
                 Assert.Equal("first part", ((TextMessage)_messager.SendReceive(Text("ping"))).Text);
                 reply.Join();
+                Assert.Equal("ping\u0004", Encoding.ASCII.GetString(request));
                 Assert.Equal("second", ((TextMessage)_messager.SendReceive(Text("next"))).Text);
             }
         }
