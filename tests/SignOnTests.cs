@@ -79,7 +79,7 @@ namespace XWBRPCBroker.Tests
         {
             Assert.True(Connect("1\n"));
             _brokerServer.Dispose();
-            for (var i = 0; i < 50 && _broker.IsConnected; i++)
+            for (var i = 0; i < 50 && _states.Count < 2; i++)
                 Thread.Sleep(100);
             Assert.False(_broker.IsConnected);
             Assert.Equal(new[] { true, false }, _states);
