@@ -44,11 +44,11 @@ namespace gov.va.med.VBECS.XWBRPCBroker
 
             if (str.Length > 255)
                 throw new ArgumentException("To generate message string must not exceed 255 chars");
-            // A length from 128 to 255 is not valid ASCII, so the decoding below yields '?'
-            // instead of the length.
+            // Latin-1 maps each byte to the char with the same code, so the decoding below keeps
+            // a length from 128 to 255.
             byte[] bytes = { Convert.ToByte(str.Length) };
 
-            return Encoding.ASCII.GetString(bytes) + str;
+            return Encoding.GetEncoding("ISO-8859-1").GetString(bytes) + str;
         }
     }
 }

@@ -19,6 +19,7 @@ namespace XWBRPCBroker.Tests
             Assert.Equal($"[XWB]10304\nTCPConnect50{packedIp}f00010f0{packedIp}f", Wire(new TCPConnectMessage()));
             Assert.Equal("[XWB]11302\u00010\u0010XUS SIGNON SETUP50000f00011f", Wire(new XusSignonSetup()));
             Assert.Equal("[XWB]11302\u00010\u000dXUS GET TOKEN54f", Wire(new XusGetAppHandle()));
+            Assert.Equal((char)200 + new string('a', 200), XubRpcUtils.SPack(new string('a', 200)));
         }
 
         [Fact]
