@@ -180,12 +180,12 @@ namespace gov.va.med.VBECS.XWBRPCBroker
                 catch (Exception ex)
                 {
                     // Network failures do not throw here. They come back as a synthetic 500 whose
-                    // reason phrase holds the exception text.
+                    // reason phrase holds the exception text, on one line as the setter requires.
                     if (responseMessage == null)
                         responseMessage = new HttpResponseMessage();
                     
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = $"RestHttpClient.SendRequest failed: {ex}";
+                    responseMessage.ReasonPhrase = $"RestHttpClient.SendRequest failed: {ex}".Replace("\r", string.Empty).Replace("\n", " ");
                 }
 
                 return responseMessage;

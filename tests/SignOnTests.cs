@@ -75,6 +75,14 @@ namespace XWBRPCBroker.Tests
         }
 
         [Fact]
+        public void UnreachableTokenServiceReachesTheCallback()
+        {
+            _tokenService.Dispose();
+            Assert.False(Connect("1\n"));
+            Assert.Contains("SendRequest failed", Assert.Single(_errors).Message);
+        }
+
+        [Fact]
         public void ServerClosingRaisesTheDisconnect()
         {
             Assert.True(Connect("1\n"));
