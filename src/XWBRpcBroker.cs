@@ -99,6 +99,8 @@ namespace gov.va.med.VBECS.XWBRPCBroker
                             DefaultRpcRequestTimeout );
 
                         _messager.Disconnected += client_on_disconnected;
+                        // A new session can be disposed again, even after an earlier Close.
+                        _disposed = false;
 
                         // If the connection fails, Close disposes the broker entirely, and the
                         // outer catch then reports the error.
@@ -187,7 +189,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker
 
         /// <summary>
         /// Close and Dispose are the same operation. Once either has run, later disposal calls do
-        /// nothing.
+        /// nothing until Connect opens a new session.
         /// </summary>
         public void Close()
         {
