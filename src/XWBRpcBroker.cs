@@ -146,7 +146,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker
 
                     _logger.Debug("Send: XusGetAppHandle");
                     // The cast throws if the reply is an ErrorMessage. The outer catch turns that
-                    // into a false result.
+                    // into a false result, or rethrows it when no callback is given.
                     AppHandle = ((TextMessage) _messager.SendReceive(new XusGetAppHandle())).Text;
                     if (String.IsNullOrEmpty(AppHandle)) 
                         throw new XWBRPCException("XusGetAppHandle: no data received");
@@ -163,6 +163,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker
                 // socket open.
                 _messager?.Dispose();
                 if (exceptionCallback != null) exceptionCallback(exc); // swallow exc if exceptionCallback is provided as it is to be handled there
+                else throw;
                 return false;
             }
 
