@@ -1,15 +1,10 @@
-using gov.va.med.VBECS.Communication.Common;
-using System;
-
 namespace gov.va.med.VBECS.Communication.Channels
 {
     /// <summary>
-    /// Keeps an open connection alive by sending messages through the given send action.
+    /// A kind of keep-alive, which a client names by its type argument.
     /// </summary>
     public interface IPinger
     {
-        void Start(Action<IMessage> send);
-        void Stop();
     }
 
     /// <summary>
@@ -17,12 +12,5 @@ namespace gov.va.med.VBECS.Communication.Channels
     /// </summary>
     public class MockPinger : IPinger
     {
-        public void Start(Action<IMessage> send)
-        {
-        }
-
-        public void Stop()
-        {
-        }
     }
 }

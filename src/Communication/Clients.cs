@@ -11,21 +11,19 @@ namespace gov.va.med.VBECS.Communication.Clients
 {
     public static class ClientFactory
     {
-        public static TcpMessageClient<T> CreateClient<T>(IPEndPoint endPoint, MessagesProtocolEot protocol) where T : IPinger, new()
+        public static TcpMessageClient<T> CreateClient<T>(IPEndPoint endPoint, MessagesProtocolEot protocol) where T : IPinger
         {
             return new TcpMessageClient<T>(endPoint, protocol);
         }
     }
 
     /// <summary>
-    /// A TCP connection that sends and receives messages through the protocol. The pinger T runs
-    /// while the connection is open.
+    /// A TCP connection that sends and receives messages through the protocol.
     /// </summary>
-    public class TcpMessageClient<T> : IDisposable where T : IPinger, new()
+    public class TcpMessageClient<T> : IDisposable where T : IPinger
     {
         private readonly IPEndPoint _endPoint;
         private readonly MessagesProtocolEot _protocol;
-        private readonly T _pinger = new T();
         private TcpClient _tcpClient;
         /// <summary>
         /// 1 while the connection is open. Whoever sets it to 0 reports the disconnect.
@@ -56,7 +54,6 @@ namespace gov.va.med.VBECS.Communication.Clients
             new Thread(Receive) { IsBackground = true }.Start();
             if (_protocol.FirstMessage != null)
                 Send(_protocol.FirstMessage);
-            _pinger.Start(Send);
         }
 
         public void Send(IMessage message)
@@ -96,7 +93,6 @@ namespace gov.va.med.VBECS.Communication.Clients
             _tcpClient?.Close();
             if (!wasOpen)
                 return;
-            _pinger.Stop();
             Disconnected?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -49,13 +49,7 @@ namespace gov.va.med.VBECS.Communication.Common
         public ErrorMessage(Exception exception, IMessage message)
         {
             _exception = exception;
-            Message = message;
         }
-
-        /// <summary>
-        /// The reply that carried the error.
-        /// </summary>
-        public IMessage Message { get; }
 
         public override byte[] GetBytes()
         {

@@ -9,7 +9,7 @@ namespace gov.va.med.VBECS.Communication.Utils
     /// <summary>
     /// Exchanges messages one at a time: each request waits for the next message received.
     /// </summary>
-    public class SequentialMessager<T> : IDisposable where T : IPinger, new()
+    public class SequentialMessager<T> : IDisposable where T : IPinger
     {
         private readonly TcpMessageClient<T> _client;
         private readonly int _timeoutMilliseconds;
