@@ -25,7 +25,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker.Messages
         public override byte[] GetBytes()
         {
             string rpcLayout = $"[XWB]11" +
-                               $"{3}" +
+                               $"{XubRpcUtils.CountWidth}" +
                                $"02" +
                                $"{XubRpcUtils.SPack(_rpcVersion)}" +
                                $"{XubRpcUtils.SPack(_rpcName)}" +

@@ -14,10 +14,10 @@ namespace gov.va.med.VBECS.XWBRPCBroker.Messages
 
         public override byte[] GetBytes()
         {
-            // "[XWB]11", the count 3 and "02" form the header. The two SPack fields give the RPC
+            // "[XWB]11", the count width and "02" form the header. The two SPack fields give the RPC
             // version and name.
             string rpcLayout = $"[XWB]11" +
-                               $"{3}" + //paratemers count
+                               $"{XubRpcUtils.CountWidth}" +
                                $"02" +
                                $"{XubRpcUtils.SPack(_rpcVersion)}" +
                                $"{XubRpcUtils.SPack(_rpcName)}" +

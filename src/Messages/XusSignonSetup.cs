@@ -16,7 +16,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker.Messages
         public override byte[] GetBytes()
         {
             string rpcLayout = $"[XWB]11" +
-                               $"{3}" + //paratemers count
+                               $"{XubRpcUtils.CountWidth}" +
                                $"02" +
                                $"{XubRpcUtils.SPack(_rpcVersion)}" +
                                $"{XubRpcUtils.SPack(_rpcName)}" +
