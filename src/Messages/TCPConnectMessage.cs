@@ -19,23 +19,23 @@ namespace gov.va.med.VBECS.XWBRPCBroker.Messages
             var localip = GetLocalIPAddress();
             // The LF and "TCPConnect" name this call. The "5" opens the parameters: the local IP,
             // "0", then the local IP again, each as a literal.
-            var sh = $"[XWB]10" +
-                     $"{3}" +
-                     $"04" +
-                     $"{LF}" +
-                     $"TCPConnect" +
-                     $"5" +
-                     $"0" +
-                     $"{XubRpcUtils.LPack(localip)}" +
-                     $"f" +
-                     $"0" +
-                     $"{XubRpcUtils.LPack("0")}" +
-                     $"f" +
-                     $"0" +
-                     $"{XubRpcUtils.LPack(localip)}" +
-                     $"f";
+            var rpcLayout = $"[XWB]10" +
+                            $"{XubRpcUtils.CountWidth}" +
+                            $"04" +
+                            $"{LF}" +
+                            $"TCPConnect" +
+                            $"5" +
+                            $"0" +
+                            $"{XubRpcUtils.LPack(localip)}" +
+                            $"f" +
+                            $"0" +
+                            $"{XubRpcUtils.LPack("0")}" +
+                            $"f" +
+                            $"0" +
+                            $"{XubRpcUtils.LPack(localip)}" +
+                            $"f";
 
-            return Encoding.ASCII.GetBytes(sh);
+            return Encoding.ASCII.GetBytes(rpcLayout);
         }
 
         
