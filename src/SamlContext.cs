@@ -1,5 +1,3 @@
-using gov.va.med.VBECS.XWBRPCBroker;
-
 namespace gov.va.med.VBECS.XWBRPCBroker
 {
     /// <summary>
@@ -40,8 +38,7 @@ namespace gov.va.med.VBECS.XWBRPCBroker
                 {
                     // The provider is assigned before the context is published, so no caller can
                     // see a context whose SamlTokenProvider is null.
-                    SamlContext context;
-                    context = new SamlContext();
+                    var context = new SamlContext();
                     context.SamlTokenProvider = new SamlTokenProvider();
                     _internalInstance = context;
                 }

@@ -1,4 +1,3 @@
-using gov.va.med.VBECS.XWBRPCBroker;
 using gov.va.med.vbecs.Common.AppServices;
 using gov.va.med.vbecs.Common.Configuration;
 using System;
